@@ -26,7 +26,7 @@ namespace SchoolSlider {
         }
 
         public App() {
-
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
         }
 
         protected override void OnExit(ExitEventArgs e) {

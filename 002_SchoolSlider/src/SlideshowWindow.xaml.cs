@@ -21,7 +21,7 @@ using System.Windows.Threading;
 using System.Xml.Serialization;
 using System.Data.SqlTypes;
 using System.Windows.Markup;
-using KeyboardDeviceListener;
+using static SchoolSlider.KeyboardDeviceListener;
 
 namespace SchoolSlider
 {
@@ -1214,7 +1214,7 @@ namespace SchoolSlider
 
         private void volumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-
+            myMediaElement.Volume = e.NewValue;
         }
 
         void stopVideoIfNeed()

@@ -28,6 +28,12 @@ namespace SchoolSlider
         private const string COURSE_SPLASH_NAME = "courseSplash.png";
 
         /// <summary>
+        /// The vendor's public key blob that checkLicence verifies activation keys under; the
+        /// activation window checks under the same one.
+        /// </summary>
+        public const string LICENCE_KEY_BLOB = "LICENCE_KEY_BLOB_PLACEHOLDER";
+
+        /// <summary>
         /// Static so the static worker method can reach this window's Dispatcher.
         /// </summary>
         static SplashWindow instance;
@@ -150,7 +156,7 @@ namespace SchoolSlider
 
                 bool isActivated = false;
 
-                string keyString = "LICENCE_KEY_BLOB_PLACEHOLDER";
+                string keyString = LICENCE_KEY_BLOB;
 
                 if (
                     Voyager.Utils.Utils.checkLicence(keyString)

@@ -9,7 +9,11 @@ using System.Windows.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using System.Windows.Media;
+using System.Security.Cryptography;
+using System.Text;
 using SchoolSlider.DataModel;
+using Security;
 
 namespace Voyager.Utils
 {
@@ -24,6 +28,126 @@ namespace Voyager.Utils
         }
     }
     #endregion
+
+    public static class Utils
+    {
+        /// <summary>
+        /// Reasons checkLicence gives in GlobalVars.lycErrorReason.
+        /// </summary>
+        public const int LYC_NO_FILE = 1;
+        public const int LYC_KEY_NOT_VALID = 2;
+        public const int LYC_OTHER_PC_OR_DB = 3;
+
+        public static string Serialize(object obj)
+        {
+            DataContractSerializer serializer = new DataContractSerializer(obj.GetType());
+            using (MemoryStream stream = new MemoryStream())
+            {
+                serializer.WriteObject(stream, obj);
+                return Encoding.UTF8.GetString(stream.ToArray());
+            }
+        }
+
+        public static object Deserialize(string s, Type type)
+        {
+            DataContractSerializer serializer = new DataContractSerializer(type);
+            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(s)))
+            {
+                return serializer.ReadObject(stream);
+            }
+        }
+
+        /// <summary>
+        /// The image is decoded at once, so bytes that are no image throw here.
+        /// </summary>
+        public static BitmapImage imageFromBytes(byte[] data)
+        {
+            BitmapImage image = new BitmapImage();
+            using (MemoryStream stream = new MemoryStream(data))
+            {
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = stream;
+                image.EndInit();
+            }
+            return image;
+        }
+
+        public static BitmapImage loadImage(string path)
+        {
+            return imageFromBytes(File.ReadAllBytes(path));
+        }
+
+        /// <summary>
+        /// Decrypts the slide into the temporary video folder and returns the file's full path.
+        /// </summary>
+        public static string getVideoFile(int slideIdx)
+        {
+            Directory.CreateDirectory(GlobalVars.tempVideoDataFolder);
+            string path = GlobalVars.tempVideoDataFolder + slideIdx;
+            File.WriteAllBytes(path, CryptoDataProvider.getSlide(slideIdx));
+            return path;
+        }
+
+        /// <summary>
+        /// The first element of type T in the visual tree below parent, depth first; null if none.
+        /// </summary>
+        public static T GetObjectsByClass<T>(this DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                T found = (child as T) ?? child.GetObjectsByClass<T>();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Accepts the licence file licDataFolder + "info.lyc" only when its key is the vendor's RSA
+        /// signature, under the public key blob keyBlob (Base64), of its pcUID and dbUID, and
+        /// those are this computer's and this database's. Any failure refuses.
+        /// </summary>
+        public static bool checkLicence(string keyBlob)
+        {
+            try
+            {
+                LycInfo info = SerializeHelper<LycInfo>.loadElement(GlobalVars.licDataFolder + "info.lyc");
+                if (info == null)
+                {
+                    GlobalVars.lycErrorReason = LYC_NO_FILE;
+                    return false;
+                }
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+                {
+                    rsa.ImportCspBlob(Convert.FromBase64String(keyBlob));
+                    byte[] signed = Encoding.UTF8.GetBytes(info.pcUID + info.dbUID);
+                    if (!rsa.VerifyData(signed, "SHA256", Convert.FromBase64String(info.key)))
+                    {
+                        GlobalVars.lycErrorReason = LYC_KEY_NOT_VALID;
+                        return false;
+                    }
+                }
+                if (info.pcUID != FingerPrint.Value() || info.dbUID != FingerPrint.GetFileHash(GlobalVars.currentDataDBFolder + GlobalVars.packedDbName))
+                {
+                    GlobalVars.lycErrorReason = LYC_OTHER_PC_OR_DB;
+                    return false;
+                }
+                GlobalVars.lycInfo = info;
+                GlobalVars.lycErrorReason = 0;
+                return true;
+            }
+            catch (Exception e)
+            {
+                D.e(e);
+                GlobalVars.lycErrorReason = LYC_KEY_NOT_VALID;
+                return false;
+            }
+        }
+    }
 
     /// <summary>
     /// A string maps to a file in the thumbs folder, byte[] to an in-memory image, and null to the
