@@ -32,7 +32,8 @@ namespace SchoolSlider
 
         /// <summary>
         /// At the top (no open course) the items are the courses, with rootCourseIdx selected;
-        /// inside a course they are its slides, with its entry in courseLastSelectionMap selected.
+        /// inside a course they are its slides, with its entry in courseLastSelectionMap selected
+        /// (its first item when the map does not hold it).
         /// </summary>
         void showLevel()
         {
@@ -45,7 +46,7 @@ namespace SchoolSlider
             else
             {
                 listItems.ItemsSource = course.slides;
-                listItems.SelectedIndex = GlobalVars.courseLastSelectionMap[course];
+                listItems.SelectedIndex = GlobalVars.courseLastSelectionMap.TryGetValue(course, out int index) ? index : 0;
             }
             buttonBack.IsEnabled = course != null;
             listItems.Focus();
