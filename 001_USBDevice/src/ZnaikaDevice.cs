@@ -7,6 +7,7 @@ namespace USBDevice
     public class ZnaikaDevice
     {
         HidDevice m_device;
+        readonly object m_deviceLock = new object();
         private byte[,] KeyMatrix;
         public CallbackDeviceEvent CallbackDevice;
         public delegate int CallbackDeviceEvent(int keyID, int KeySTATUS);
@@ -231,10 +232,10 @@ namespace USBDevice
                 sb.Append(dataByte);
             }
 
-            // A report is handled only when byte 3 is 0x55; byte 1 gives the matrix row (0..3) and
-            // byte 2 holds one bit per column. Any other report is skipped but the next read is
-            // still queued.
-            if (a_Data.Data[3] == 0x55)
+            // A report is handled only when it has at least 4 bytes and byte 3 is 0x55; byte 1
+            // gives the matrix row (0..3) and byte 2 holds one bit per column. Any other report,
+            // such as the empty one of a failed read, is skipped but the next read is still queued.
+            if (a_Data.Data.Length > 3 && a_Data.Data[3] == 0x55)
             {
                 var Buff2 = (int)a_Data.Data[2];
                 var Buff1 = (int)a_Data.Data[1];
@@ -274,9 +275,14 @@ namespace USBDevice
             }
 
             // Each read handles one report, so the next read is queued here; once Disconnect has
-            // cleared m_device the chain stops.
-            if (m_device != null)
-                m_device.Read(CallbackRead);
+            // cleared m_device the chain stops. The lock keeps Disconnect, which the Removed
+            // handler runs on another thread, from closing the device between the check and the
+            // read.
+            lock (m_deviceLock)
+            {
+                if (m_device != null)
+                    m_device.Read(CallbackRead);
+            }
         }
         private void DeviceOnRemoved()
         {
@@ -294,10 +300,16 @@ namespace USBDevice
         /// </summary>
         public void Disconnect()
         {
-            if (m_device != null)
+            lock (m_deviceLock)
             {
-                m_device.CloseDevice();
-                m_device = null;
+                if (m_device != null)
+                {
+                    m_device.MonitorDeviceEvents = false;
+                    m_device.Inserted -= DeviceOnInserted;
+                    m_device.Removed -= DeviceOnRemoved;
+                    m_device.CloseDevice();
+                    m_device = null;
+                }
             }
         }
 

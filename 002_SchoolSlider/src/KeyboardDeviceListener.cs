@@ -75,6 +75,8 @@ namespace SchoolSlider
 
         public void Disconnect()
         {
+            // Nothing connects the listener again, so the repeat timer is released here.
+            m_timer.Dispose();
             if (m_device != null)
             {
                 m_device.Disconnect();

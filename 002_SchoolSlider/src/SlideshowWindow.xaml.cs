@@ -299,6 +299,7 @@ namespace SchoolSlider
                 }
                 catch (Exception exx)
                 {
+                    MessageBox.Show("Ошибка при загрузке слайда: " + exx);
                 }
             }
 
@@ -410,7 +411,7 @@ namespace SchoolSlider
                 case KeybDeviceKeys.KEY_RIGHT:
                     if (isKeyboardMode)
                     {
-                        if (borderDragged.Margin.Right + INTER_IMAGE_SHIFT < gridImageMain.ActualWidth)
+                        if (borderDragged.Margin.Left + borderDragged.ActualWidth + INTER_IMAGE_SHIFT < gridImageMain.ActualWidth)
                         {
                             draggMode(new Point(borderDragged.Margin.Left + INTER_IMAGE_SHIFT + gridInteractive.ActualWidth, borderDragged.Margin.Top));
                         }
@@ -425,7 +426,7 @@ namespace SchoolSlider
                     }
                     break;
                  case KeybDeviceKeys.KEY_DOWN:
-                    if (borderDragged.Margin.Bottom + INTER_IMAGE_SHIFT < gridImageMain.ActualHeight)
+                    if (borderDragged.Margin.Top + borderDragged.ActualHeight + INTER_IMAGE_SHIFT < gridImageMain.ActualHeight)
                     {
                         draggMode(new Point(borderDragged.Margin.Left + gridInteractive.ActualWidth, borderDragged.Margin.Top + INTER_IMAGE_SHIFT));
                     }
@@ -770,7 +771,7 @@ namespace SchoolSlider
             curWidth = e.NewValue;
             // Switching the mode to None and back makes the new eraser size take effect while the
             // eraser is active.
-            if (inkMain.EditingMode == InkCanvasEditingMode.EraseByPoint)
+            if (inkMain != null && inkMain.EditingMode == InkCanvasEditingMode.EraseByPoint)
             {
                 inkMain.EditingMode = InkCanvasEditingMode.None;
                 inkMain.EraserShape = new RectangleStylusShape(curWidth, curWidth);

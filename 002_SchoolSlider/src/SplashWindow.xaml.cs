@@ -86,7 +86,7 @@ namespace SchoolSlider
                     if (System.IO.File.Exists("app.info"))
                     {
                         string info = System.IO.File.ReadAllText("app.info");
-                        liceDataName = info;
+                        liceDataName = info.Trim();
                     }
                 }
                 catch (Exception )
@@ -94,7 +94,8 @@ namespace SchoolSlider
 
                 }
 
-                // Quotes and hyphens are stripped before the name becomes a folder name, so
+                // White space around the name, such as a final line break, is trimmed, and quotes
+                // and hyphens are stripped, before the name becomes a folder name, so
                 // "School-Slider" gives "...\SchoolSlider\".
                 liceDataName = liceDataName.Replace("\"", "").Replace("'","").Replace("-", "");
                 GlobalVars.licDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)+ "\\"+liceDataName+"\\";

@@ -50,6 +50,8 @@ namespace SchoolSlider.Tests
             try
             {
                 keypad.Report(0, 1, 0x3E, 0x54);
+                // A short report, as when the keypad is pulled out during a read.
+                keypad.Report(0, 1);
                 Assert.Empty(events);
                 keypad.Report(0, 3, 0x3E, 0x55);
                 Assert.Equal(new[] { new[] { 15, 1 } }, events);

@@ -164,7 +164,10 @@ namespace SchoolSlider.Tests
             math.slides.Add(new Slide { thumb = GlobalVars.currentThumbFolder + "s0.png" });
             math.slides.Add(sub);
             db.courses.Add(math);
-            db.save();
+            Assert.True(db.save());
+            // An item the serializer cannot write fails the save and leaves the file as it was.
+            math.slides.Add(new System.Threading.SemaphoreSlim(1));
+            Assert.False(db.save());
 
             DBClass loaded = DBClass.load(GlobalVars.lastDBPath);
 
@@ -172,6 +175,7 @@ namespace SchoolSlider.Tests
             Assert.Equal("math.png", loadedMath.thumb);
             Assert.Equal("s0.png", ((Slide)loadedMath.slides[0]).thumb);
             Assert.Same(loadedMath, ((CoursItem)loadedMath.slides[1]).owner);
+            Assert.Equal(2, loadedMath.slides.Count);
         }
     }
 }

@@ -23,9 +23,12 @@ namespace SchoolSlider.DataModel
 
         #region Serialization - deserialization
 
-        public void save()
+        /// <summary>
+        /// Returns false when the save failed; the file is then left as it was.
+        /// </summary>
+        public bool save()
         {
-            SerializeHelper<DBClass>.saveElement(this, GlobalVars.lastDBPath);
+            return SerializeHelper<DBClass>.saveElement(this, GlobalVars.lastDBPath);
         }
 
         /// <summary>
@@ -163,8 +166,10 @@ namespace SchoolSlider.DataModel
             res.slides = slides.ToArray();
             res.slidesInfo = slidesInfo.ToArray();
 
+            FileStream fs = null;
+            try
             {
-                FileStream fs = File.Open(fname, FileMode.Create, FileAccess.ReadWrite);
+                fs = File.Open(fname, FileMode.Create, FileAccess.ReadWrite);
                 BinaryWriter binWriter = new BinaryWriter(fs);
                 DataContractSerializer ser = new DataContractSerializer(typeof(DBClassPacked));
 
@@ -221,9 +226,9 @@ namespace SchoolSlider.DataModel
                     fs.Close();
 
                     // The package name is the DB file name, an underscore and the current date in
-                    // the current culture's short format with dots turned into underscores, ending
-                    // in .enc.
-                    String packedFileName = System.IO.Path.GetFileNameWithoutExtension(GlobalVars.lastDBPath) + "_" + DateTime.Now.Date.ToString("d").Replace(".", "_") + ".enc";
+                    // the current culture's short format with dots and slashes turned into
+                    // underscores, ending in .enc.
+                    String packedFileName = System.IO.Path.GetFileNameWithoutExtension(GlobalVars.lastDBPath) + "_" + DateTime.Now.Date.ToString("d").Replace(".", "_").Replace("/", "_") + ".enc";
                     GlobalVars.latestPackedDB = GlobalVars.currentDataDBFolder + packedFileName;
 
                     GlobalVars.lastreleaseVersion++;
@@ -232,6 +237,12 @@ namespace SchoolSlider.DataModel
                     return GlobalVars.currentDataDBFolder + packedFileName;
                 }
 
+            }
+            finally
+            {
+                // A failure on the way must not leave the output file open and locked.
+                if (fs != null)
+                    fs.Close();
             }
         }
 

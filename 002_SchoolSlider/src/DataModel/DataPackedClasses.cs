@@ -156,12 +156,14 @@ namespace SchoolSlider.DataModel
         /// </summary>
         public static DBClassPacked loadPacked(string fileName)
         {
-            FileStream fs = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            BinaryReader binReader = new BinaryReader(fs);
-            string serString = binReader.ReadString();
+            string serString;
+            using (FileStream fs = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                BinaryReader binReader = new BinaryReader(fs);
+                serString = binReader.ReadString();
+            }
 
             DBClassPacked res = (DBClassPacked)Voyager.Utils.Utils.Deserialize(serString, typeof(DBClassPacked));
-            fs.Close();
 
             // Courses themselves keep a null owner. Only their descendants get linked.
             foreach (CoursItemPacked item in res.courses)

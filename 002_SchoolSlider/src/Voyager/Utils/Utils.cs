@@ -202,8 +202,9 @@ namespace Voyager.Utils
         }
 
         /// <summary>
-        /// Exceptions go to D.e, whose body is empty. A failed save returns null, or writes nothing
-        /// further, with no report.
+        /// Exceptions go to D.e, whose body is empty. A failed save returns null, or false for a
+        /// file; the file is written only once the data has been serialized, so a failed
+        /// serialization leaves it as it was.
         /// </summary>
         public byte[] saveData(DataType sourceData)
         {
@@ -223,19 +224,22 @@ namespace Voyager.Utils
             return result;
         }
 
-        public void saveData(DataType sourceData, String targetFileName)
+        public bool saveData(DataType sourceData, String targetFileName)
         {
             String fileName = targetFileName;
             try
             {
-                using (FileStream stream = File.Create(fileName))
+                using (MemoryStream stream = new MemoryStream())
                 {
                     _mySerializer.WriteObject(stream, sourceData);
+                    File.WriteAllBytes(fileName, stream.ToArray());
                 }
+                return true;
             }
             catch (Exception e)
             {
                 D.e(e);
+                return false;
             }
         }
 
@@ -297,10 +301,10 @@ namespace Voyager.Utils
             SerializeHelper<DataType> helper = new SerializeHelper<DataType>();
             return helper.saveData(list);
         }
-        public static void saveElement(DataType list, string fileName)
+        public static bool saveElement(DataType list, string fileName)
         {
             SerializeHelper<DataType> helper = new SerializeHelper<DataType>();
-            helper.saveData(list, fileName);
+            return helper.saveData(list, fileName);
         }
         #endregion
 
@@ -321,10 +325,10 @@ namespace Voyager.Utils
         }
 
 
-        public static void saveList(List<DataType> list, string fileName)
+        public static bool saveList(List<DataType> list, string fileName)
         {
             SerializeHelper<List<DataType>> helper = new SerializeHelper<List<DataType>>();
-            helper.saveData(list, fileName);
+            return helper.saveData(list, fileName);
         }
     }
 }
