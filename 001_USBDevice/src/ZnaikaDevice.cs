@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text;
 using HidLibrary;
 
 namespace USBDevice
@@ -10,7 +9,7 @@ namespace USBDevice
         readonly object m_deviceLock = new object();
         private byte[,] KeyMatrix;
         public CallbackDeviceEvent CallbackDevice;
-        public delegate int CallbackDeviceEvent(int keyID, int KeySTATUS);
+        public delegate int CallbackDeviceEvent(int keyID, int keyStatus);
 
 
         public ZnaikaDevice()
@@ -225,28 +224,20 @@ namespace USBDevice
         void CallbackRead(HidDeviceData a_Data)
         {
             byte keyID, row, col, newVal;
-            var sb = new StringBuilder();
-
-            foreach (var dataByte in a_Data.Data)
-            {
-                sb.Append(dataByte);
-            }
 
             // A report is handled only when it has at least 4 bytes and byte 3 is 0x55; byte 1
             // gives the matrix row (0..3) and byte 2 holds one bit per column. Any other report,
             // such as the empty one of a failed read, is skipped but the next read is still queued.
             if (a_Data.Data.Length > 3 && a_Data.Data[3] == 0x55)
             {
-                var Buff2 = (int)a_Data.Data[2];
-                var Buff1 = (int)a_Data.Data[1];
-                row = (byte)Buff1;
+                row = a_Data.Data[1];
 
                 for (col = 0; col < 6; col++)
                 {
                     // Bit col of byte 2 is that key's level: 0 means pressed, 1 means released.
                     // Example: byte 2 = 0x3E gives col 0 as 0, so only the first key in the row
                     // reads as pressed.
-                    newVal = (byte)(Buff2 >> col);
+                    newVal = (byte)(a_Data.Data[2] >> col);
                     newVal &= 1;
                     // Only a change from the stored level raises an event, so repeated reports of
                     // the same row never fire the callback twice for one press or release.

@@ -149,14 +149,14 @@ namespace SchoolSlider
         /// The device passes a key ID and a status. The ID indexes both arrays, so it must be below
         /// 255.
         /// </summary>
-        int DeviceEvent(int keyID, int KeySTATUS)
+        int DeviceEvent(int keyID, int keyStatus)
         {
-            int oldSt = m_keyStates[(int)keyID];
+            int oldStatus = m_keyStates[keyID];
 
-            m_keyStates[keyID] = KeySTATUS;
+            m_keyStates[keyID] = keyStatus;
 
             var key = (KeybDeviceKeys)keyID;
-            if (KeySTATUS == 1)
+            if (keyStatus == 1)
             {
                 if (OnKeyDown != null)
                 {
@@ -164,7 +164,7 @@ namespace SchoolSlider
                 }
             }
 
-            if (KeySTATUS == 0)
+            if (keyStatus == 0)
             {
                 if (OnKeyUp != null)
                 {
@@ -173,7 +173,7 @@ namespace SchoolSlider
 
                 // OnKeyPressed fires on release only if the key had been held, so a repeated 0
                 // status does not fire it.
-                if (oldSt != KeySTATUS)
+                if (oldStatus != keyStatus)
                 {
                     if (OnKeyPressed != null)
                     {
