@@ -171,7 +171,6 @@ namespace SchoolSlider.DataModel
             {
                 fs = File.Open(fname, FileMode.Create, FileAccess.ReadWrite);
                 BinaryWriter binWriter = new BinaryWriter(fs);
-                DataContractSerializer ser = new DataContractSerializer(typeof(DBClassPacked));
 
                 string serString = Voyager.Utils.Utils.Serialize(res);
                 // This first header has every position and size at 0. It only serves to reserve
@@ -187,15 +186,14 @@ namespace SchoolSlider.DataModel
                 long position = fs.Position;
                 {
                     // Длина файла без последние записи
-                    long autopsy_1 = position;
+                    long firstImagePosition = position;
 
                     // Encrypting BIG DB
                     for (int i = 0; i < res.slidesInfo.Length; i++)
                     {
                         byte[] bin = File.ReadAllBytes(fullImages[i]);
                         MemoryStream ms = new MemoryStream(bin);
-                        byte[] encBin = Cryptology.EncryptStream(ms, GlobalVars.curGUID);
-                        bin = encBin;
+                        bin = Cryptology.EncryptStream(ms, GlobalVars.curGUID);
                         // Offsets are absolute from the start of the file, beginning right after
                         // the reserve.
                         res.slidesInfo[i].position = position;
@@ -220,7 +218,7 @@ namespace SchoolSlider.DataModel
                     position = fs.Position;
                     // A header that reaches the first image offset has overwritten image bytes, so
                     // the package is rejected.
-                    if (position >= autopsy_1)
+                    if (position >= firstImagePosition)
                         throw new Exception("Somthing wrong with the generation DB! Please call Oleg!");
 
                     fs.Close();
@@ -262,7 +260,7 @@ namespace SchoolSlider.DataModel
             }
             // !!!! thumb replace !!!
 
-            string brocken_thumb_path = "F:\\Work\\ArgosViewer\\project\\SchoolEditor\\bin\\Debug\\..\\..\\..\\..\\data\\thumbs\\";
+            string broken_thumb_path = "F:\\Work\\ArgosViewer\\project\\SchoolEditor\\bin\\Debug\\..\\..\\..\\..\\data\\thumbs\\";
 
             // Strips the thumbs folder prefix so that thumb holds only a name relative to
             // currentThumbFolder. Only top-level courses with a thumb and their direct Slide
@@ -272,7 +270,7 @@ namespace SchoolSlider.DataModel
                 if (db.courses[i].thumb != null)
                 {
                     db.courses[i].thumb = db.courses[i].thumb.Replace(GlobalVars.currentThumbFolder, "");
-                    db.courses[i].thumb = db.courses[i].thumb.Replace(brocken_thumb_path, "");
+                    db.courses[i].thumb = db.courses[i].thumb.Replace(broken_thumb_path, "");
                     
                     for (int slide_i = 0; slide_i < db.courses[i].slides.Count; slide_i++)
                     {
@@ -280,7 +278,7 @@ namespace SchoolSlider.DataModel
                         if (c != null && c.thumb != null)
                         {
                             c.thumb = c.thumb.Replace(GlobalVars.currentThumbFolder, "");
-                            c.thumb = c.thumb.Replace(brocken_thumb_path, "");
+                            c.thumb = c.thumb.Replace(broken_thumb_path, "");
                         }
                     }
                 }
