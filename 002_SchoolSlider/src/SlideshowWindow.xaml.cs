@@ -34,7 +34,7 @@ namespace SchoolSlider
         /// <summary>
         /// This is the initial pen width; the slider allows 1 to 30.
         /// </summary>
-        const int DEFALUT_WIDTH = 5;
+        const int DEFAULT_WIDTH = 5;
         TimeSpan slideDuration = TimeSpan.FromSeconds(5);
         TimeSpan ANIMATION_DURATION = TimeSpan.FromSeconds(1);
         /// <summary>
@@ -87,7 +87,7 @@ namespace SchoolSlider
         /// This is true while an answer is being dragged with the keypad.
         /// </summary>
         private bool isKeyboardMode;
-        Polyline cp;
+        Polyline curPolyline;
         
         /// <summary>
         /// Only course entries with slideIdx &gt;= 0 are shown; slides and slidesClasses are filled
@@ -117,7 +117,7 @@ namespace SchoolSlider
             inkMain.AddHandler(Canvas.MouseRightButtonDownEvent, new MouseButtonEventHandler(inkMain_MouseRightButtonDown), true);
             // This raises ValueChanged, which copies the width into the pen attributes and
             // curWidth.
-            lineWidthSlider.Value = DEFALUT_WIDTH;
+            lineWidthSlider.Value = DEFAULT_WIDTH;
         }
 
         private void SlideshowWindow_Closed(object sender, EventArgs e)
@@ -164,22 +164,22 @@ namespace SchoolSlider
                 gridInteractive.Visibility = Visibility.Visible;
                 listBoxInter.ItemsSource = slidesClasses[GlobalVars.curSlideIndex].inter.answers;
 
-                b5.Visibility = Visibility.Visible;
+                bCheck.Visibility = Visibility.Visible;
                 bReset.Visibility = Visibility.Visible;
                 // Check stays disabled until every question rectangle holds an answer;
                 // cancelCurrentDrag enables it.
-                b5.IsEnabled = false;
+                bCheck.IsEnabled = false;
                 
             }
             else
             {
                 gridInteractive.Visibility = Visibility.Hidden;
 
-                b5.Visibility = Visibility.Hidden;
+                bCheck.Visibility = Visibility.Hidden;
                 bReset.Visibility = Visibility.Hidden;
             }
             // The rectangles are built two dispatcher passes later, first at Render and then at
-            // Background priority, so layout has sized image2 for the new slide before setupEclipe
+            // Background priority, so layout has sized image2 for the new slide before setupBounds
             // reads its actual size.
             Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -192,7 +192,7 @@ namespace SchoolSlider
                            foreach (var q in slidesClasses[GlobalVars.curSlideIndex].inter.questions)
                            {
                                Rectangle el = new Rectangle();
-                               setupEclipe(el, q.position.X, q.position.Y,
+                               setupBounds(el, q.position.X, q.position.Y,
                                    q.position.X + q.position.Width, q.position.Y + q.position.Height, image2);
                                el.Visibility = Visibility.Visible;
                                el.Stroke = Brushes.Blue;
@@ -210,7 +210,7 @@ namespace SchoolSlider
             }), System.Windows.Threading.DispatcherPriority.Render);
         }
 
-        private void setupEclipe(FrameworkElement fe, double x0, double y0, double x1, double y1, Image baseEl)
+        private void setupBounds(FrameworkElement fe, double x0, double y0, double x1, double y1, Image baseEl)
         {
             // Question positions are stored in the slide's pixel coordinates; this maps them onto
             // the uniformly stretched image, which is centred in its parent. Example: a 1600×900
@@ -377,9 +377,9 @@ namespace SchoolSlider
                         // border level with the chosen answer, 50 units lower.
                         var listBoxAbsolutePos = listBoxInter.TransformToVisual(image).Transform(new Point(0, 0));
                         StartImageDragging(image.Source, curAnswer);
-                        // draggMode subtracts the answer column width from X, so passing that
+                        // dragTo subtracts the answer column width from X, so passing that
                         // width puts the border at the left edge of the image area.
-                        draggMode(new Point(gridInteractive.Width, -listBoxAbsolutePos.Y + 50));
+                        dragTo(new Point(gridInteractive.Width, -listBoxAbsolutePos.Y + 50));
                     }
                     break;
                 case KeybDeviceKeys.KEY_ENTER:
@@ -390,9 +390,9 @@ namespace SchoolSlider
                         // GridMain_OnMouseUp does not read its arguments.
                         GridMain_OnMouseUp(null, null);
                     }else
-                    if (b5.IsEnabled && b5.Visibility == Visibility.Visible)
+                    if (bCheck.IsEnabled && bCheck.Visibility == Visibility.Visible)
                     {
-                        b5_Click(null, null);
+                        bCheck_Click(null, null);
                     }
                     break;
                case KeybDeviceKeys.KEY_LEFT:
@@ -400,9 +400,9 @@ namespace SchoolSlider
                     {
                         if (borderDragged.Margin.Left > INTER_IMAGE_SHIFT)
                         {
-                            // The answer column width is added back because draggMode subtracts
+                            // The answer column width is added back because dragTo subtracts
                             // it; the net effect moves the border by INTER_IMAGE_SHIFT.
-                            draggMode(new Point(borderDragged.Margin.Left - INTER_IMAGE_SHIFT + gridInteractive.ActualWidth, borderDragged.Margin.Top));
+                            dragTo(new Point(borderDragged.Margin.Left - INTER_IMAGE_SHIFT + gridInteractive.ActualWidth, borderDragged.Margin.Top));
                         }
                     }
                     else
@@ -413,7 +413,7 @@ namespace SchoolSlider
                     {
                         if (borderDragged.Margin.Left + borderDragged.ActualWidth + INTER_IMAGE_SHIFT < gridImageMain.ActualWidth)
                         {
-                            draggMode(new Point(borderDragged.Margin.Left + INTER_IMAGE_SHIFT + gridInteractive.ActualWidth, borderDragged.Margin.Top));
+                            dragTo(new Point(borderDragged.Margin.Left + INTER_IMAGE_SHIFT + gridInteractive.ActualWidth, borderDragged.Margin.Top));
                         }
                     }
                     else
@@ -422,29 +422,29 @@ namespace SchoolSlider
                   case KeybDeviceKeys.KEY_UP:
                     if (borderDragged.Margin.Top > INTER_IMAGE_SHIFT)
                     {
-                        draggMode(new Point(borderDragged.Margin.Left+ gridInteractive.ActualWidth, borderDragged.Margin.Top - INTER_IMAGE_SHIFT));
+                        dragTo(new Point(borderDragged.Margin.Left+ gridInteractive.ActualWidth, borderDragged.Margin.Top - INTER_IMAGE_SHIFT));
                     }
                     break;
                  case KeybDeviceKeys.KEY_DOWN:
                     if (borderDragged.Margin.Top + borderDragged.ActualHeight + INTER_IMAGE_SHIFT < gridImageMain.ActualHeight)
                     {
-                        draggMode(new Point(borderDragged.Margin.Left + gridInteractive.ActualWidth, borderDragged.Margin.Top + INTER_IMAGE_SHIFT));
+                        dragTo(new Point(borderDragged.Margin.Left + gridInteractive.ActualWidth, borderDragged.Margin.Top + INTER_IMAGE_SHIFT));
                     }
                     break;
             }
         }
 
-        private void setupVideoUI(bool p)
+        private void setupVideoUI(bool show)
         {
             // true shows the video panel and its controls and hides the image, the ink and the
             // Draw button. Pause starts hidden since playback begins only on Play.
-            var invertRes = (p ? Visibility.Collapsed : Visibility.Visible);
-            var res = (p ? Visibility.Visible : Visibility.Collapsed);
+            var invertRes = (show ? Visibility.Collapsed : Visibility.Visible);
+            var res = (show ? Visibility.Visible : Visibility.Collapsed);
             videoPanel.Visibility = res;
             gridVideoUI.Visibility = res;
             image2.Visibility = invertRes;
             inkMain.Visibility = invertRes;
-            b4.Visibility = invertRes;
+            bDraw.Visibility = invertRes;
 
             b_Play.Visibility = res;
             b_Pause.Visibility = Visibility.Hidden;
@@ -479,26 +479,26 @@ namespace SchoolSlider
             img.Source = image;            
         }
 
-        private void b1_Click(object sender, RoutedEventArgs e)
+        private void bPrev_Click(object sender, RoutedEventArgs e)
         {
             
             fadeOut(false);
         }
 
-        private void b2_Click(object sender, RoutedEventArgs e)
+        private void bNext_Click(object sender, RoutedEventArgs e)
         {
             fadeOut(true);
         }
 
-        private void b3_Click(object sender, RoutedEventArgs e)
+        private void bClose_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }
 
         void setupButtonsState()
         {
-            b1.IsEnabled = (GlobalVars.curSlideIndex > 0);
-            b2.IsEnabled = (GlobalVars.curSlideIndex < slides.Count - 1);
+            bPrev.IsEnabled = (GlobalVars.curSlideIndex > 0);
+            bNext.IsEnabled = (GlobalVars.curSlideIndex < slides.Count - 1);
         }
 
         void fadeOut(bool forward)
@@ -791,13 +791,13 @@ namespace SchoolSlider
                     pointA = pointB = e.GetPosition(inkMain);
                     isPointA = false;
 
-                    cp = new Polyline();
-                    cp.Stroke = curBrush;
-                    cp.StrokeThickness = curWidth;
-                    cp.Points.Add(pointA);
+                    curPolyline = new Polyline();
+                    curPolyline.Stroke = curBrush;
+                    curPolyline.StrokeThickness = curWidth;
+                    curPolyline.Points.Add(pointA);
                     curLineXaml.Stroke = curBrush;
                     curLineXaml.StrokeThickness = curWidth;
-                    inkMain.Children.Add(cp);   
+                    inkMain.Children.Add(curPolyline);   
                     curLineXaml.X1 = pointA.X;
                     curLineXaml.Y1 = pointA.Y;
                     curLineXaml.X2 = pointA.X;
@@ -807,7 +807,7 @@ namespace SchoolSlider
                 else
                 {
                     pointB = e.GetPosition(inkMain);
-                    cp.Points.Add(pointB);
+                    curPolyline.Points.Add(pointB);
                     // The preview line now starts at the newest vertex; MouseMove moves its end.
                     curLineXaml.X1 = pointB.X;
                     curLineXaml.Y1 = pointB.Y;
@@ -823,7 +823,7 @@ namespace SchoolSlider
                     curEllipse.Visibility = Visibility.Visible;
                     curEllipse.Stroke = curBrush;
                     curEllipse.StrokeThickness = curWidth;
-                    setupEclipe(curEllipse);
+                    setupBounds(curEllipse);
                 }
                 else
                 {
@@ -866,7 +866,7 @@ namespace SchoolSlider
                     curRectangle.Visibility = Visibility.Visible;
                     curRectangle.Stroke = curBrush;
                     curRectangle.StrokeThickness = curWidth;
-                    setupEclipe(curRectangle);
+                    setupBounds(curRectangle);
                 }
                 else
                 {
@@ -968,12 +968,12 @@ namespace SchoolSlider
             if (paintMode == PAINT_TOOLS.CIRCLE && !isPointA)
             {
                 pointB = e.GetPosition(inkMain);
-                setupEclipe(curEllipse);
+                setupBounds(curEllipse);
             }
             if (paintMode == PAINT_TOOLS.RECTANGLE && !isPointA)
             {
                 pointB = e.GetPosition(inkMain);
-                setupEclipe(curRectangle);
+                setupBounds(curRectangle);
             }
             if (paintMode == PAINT_TOOLS.ARROW && !isPointA)
             {
@@ -983,7 +983,7 @@ namespace SchoolSlider
             }
         }
 
-        void setupEclipe(FrameworkElement fe)
+        void setupBounds(FrameworkElement fe)
         {
             // Preview shapes span the box between pointA and pointB in canvas coordinates; the
             // right and bottom margins make width and margins add up to the canvas size.
@@ -1006,7 +1006,7 @@ namespace SchoolSlider
                     curLineXaml.Visibility = Visibility.Hidden;
                     var wCoef = curWidth / 2;
                     var stylusCollection = new StylusPointCollection();
-                    foreach (Point p in cp.Points)
+                    foreach (Point p in curPolyline.Points)
                     {
                         stylusCollection.Add(new StylusPoint(p.X, p.Y));
                     }                
@@ -1016,7 +1016,7 @@ namespace SchoolSlider
                     stroke.DrawingAttributes.Width = curWidth;
                     stroke.DrawingAttributes.Height = curWidth;
                     stroke.DrawingAttributes.Color = curColor;
-                    inkMain.Children.Remove(cp);   
+                    inkMain.Children.Remove(curPolyline);   
                     inkMain.Strokes.Add(stroke);
                     isPointA = true;
                 }
@@ -1041,7 +1041,7 @@ namespace SchoolSlider
             setButtonPressed(sender);
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnLine_Click(object sender, RoutedEventArgs e)
         {
             inkMain.EditingMode = InkCanvasEditingMode.None;
             paintMode = PAINT_TOOLS.LINE;
@@ -1053,7 +1053,7 @@ namespace SchoolSlider
             setButtonPressed(sender);
         }
 
-        private void btnCirctle_Click(object sender, RoutedEventArgs e)
+        private void btnCircle_Click(object sender, RoutedEventArgs e)
         {
             inkMain.EditingMode = InkCanvasEditingMode.None;
             paintMode = PAINT_TOOLS.CIRCLE;
@@ -1069,7 +1069,7 @@ namespace SchoolSlider
             setButtonPressed(sender);
         }
 
-        private void btnArray_Click(object sender, RoutedEventArgs e)
+        private void btnArrow_Click(object sender, RoutedEventArgs e)
         {
             inkMain.EditingMode = InkCanvasEditingMode.None;
             paintMode = PAINT_TOOLS.ARROW;
@@ -1098,7 +1098,7 @@ namespace SchoolSlider
             inkMain.DefaultDrawingAttributes.Color = e.NewValue;
         }
 
-        private void b4_Click(object sender, RoutedEventArgs e)
+        private void bDraw_Click(object sender, RoutedEventArgs e)
         {
             if (paintGrid.Visibility == Visibility.Visible)
             {
@@ -1200,13 +1200,13 @@ namespace SchoolSlider
         private void timelineSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             int curPos = (int)timelineSlider.Value;
-            int foreignPos = (int)myMediaElement.Position.TotalMilliseconds;
+            int playerPos = (int)myMediaElement.Position.TotalMilliseconds;
 
             // The slider is moved both by the user and by MediaTimeChanged during playback. Only a
             // gap over 100 ms between slider and player counts as a user drag and seeks. For
             // example, playback at 5,020 ms sets the slider to 5,020, giving a gap of 0 and no
             // seek, while a drag to 12,000 ms seeks.
-            if (Math.Abs(curPos - foreignPos) > 100)
+            if (Math.Abs(curPos - playerPos) > 100)
             {
                 TimeSpan ts =new TimeSpan(0, 0, 0, 0, curPos);
                 curSb.Seek(ts, TimeSeekOrigin.BeginTime);
@@ -1230,31 +1230,30 @@ namespace SchoolSlider
             return false;
         }
 
-        private void b5_Click(object sender, RoutedEventArgs e)
+        private void bCheck_Click(object sender, RoutedEventArgs e)
         {
-            bool qa = true;
+            bool allCorrect = true;
             foreach(var answImg in answers){
                 // Each placed answer carries a Tuple of its InterAnswer and the question
                 // Rectangle, and each Rectangle carries its InterQuestion. An answer is correct
                 // when its position in the slide's answer list equals the question's answer value;
                 // with no placed answers the result counts as correct.
-                var inter = (answImg.Tag as Tuple<object, object>).Item1 as InterAnswer;
+                var answer = (answImg.Tag as Tuple<object, object>).Item1 as InterAnswer;
                 var rect = (answImg.Tag as Tuple<object, object>).Item2 as Rectangle;
-                var inter2 = rect.Tag as InterQuestion;
-                var idxIdx = slidesClasses[GlobalVars.curSlideIndex].inter.answers.IndexOf(inter);
-                var id2 = inter2.answer;
-                if (idxIdx != id2)
+                var question = rect.Tag as InterQuestion;
+                var answerIdx = slidesClasses[GlobalVars.curSlideIndex].inter.answers.IndexOf(answer);
+                if (answerIdx != question.answer)
                 {
-                    qa = false;
+                    allCorrect = false;
                     break;
                 }
             }
             // Placed answers are removed after checking, so Check stays disabled until every
             // question is answered again.
             clearAnswers();
-            b5.IsEnabled = false;
+            bCheck.IsEnabled = false;
             gridGrayOut.Visibility = Visibility.Visible;
-            if (qa)
+            if (allCorrect)
             {
                 imgFinal.Source = new BitmapImage(new Uri("/SchoolSlider;component/Images/good.png", UriKind.Relative));
             }
@@ -1328,15 +1327,15 @@ namespace SchoolSlider
                     var q = rect.Tag as InterQuestion;
                     // The dropped copy is sized to the question box using the same mapping as the
                     // rectangle.
-                    setupEclipe(img, q.position.X, q.position.Y,
+                    setupBounds(img, q.position.X, q.position.Y,
                             q.position.X + q.position.Width, q.position.Y + q.position.Height, image2);
                     // Each question holds at most one answer; an earlier answer on the same
                     // rectangle is replaced.
-                    var repIms = answers.FirstOrDefault(ans => (ans.Tag as Tuple<object, object>).Item2 == rect);
-                    if (repIms != null)
+                    var replacedImage = answers.FirstOrDefault(ans => (ans.Tag as Tuple<object, object>).Item2 == rect);
+                    if (replacedImage != null)
                     {
-                        scaleEffectGrid.Children.Remove(repIms);
-                        answers.Remove(repIms);
+                        scaleEffectGrid.Children.Remove(replacedImage);
+                        answers.Remove(replacedImage);
                     }
                     answers.Add(img);
                     img.Tag = new Tuple<object, object>(imgDragged.Tag, rect);
@@ -1363,7 +1362,7 @@ namespace SchoolSlider
                 questionAnswers.ForEach(qa => allAnswered &= qa);
                 if (allAnswered)
                 {
-                    b5.IsEnabled = true;
+                    bCheck.IsEnabled = true;
                 }
                 isDragMode = false;
                 borderDragged.Visibility = Visibility.Hidden;
@@ -1401,11 +1400,11 @@ namespace SchoolSlider
             // Mouse movement is ignored during a keypad drag so it does not move the border the
             // keypad controls.
             if(!isKeyboardMode)
-                draggMode(pos);
+                dragTo(pos);
             
         }
 
-        private void draggMode(Point position)
+        private void dragTo(Point position)
         {
             if (isDragMode)
             {
