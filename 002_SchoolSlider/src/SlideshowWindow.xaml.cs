@@ -256,7 +256,7 @@ namespace SchoolSlider
                             images[0] = Utils.imageFromBytes(CryptoDataProvider.getSlide(slides[GlobalVars.curSlideIndex - 1]));
                             videos[0] = null;
                         }
-                        catch (Exception exx)
+                        catch (Exception)
                         {
                             videos[0] = Utils.getVideoFile(slides[GlobalVars.curSlideIndex - 1]);
                         }
@@ -266,7 +266,7 @@ namespace SchoolSlider
                         images[1] = Utils.imageFromBytes(CryptoDataProvider.getSlide(slides[GlobalVars.curSlideIndex]));
                         videos[1] = null;
                     }
-                    catch (Exception exx)
+                    catch (Exception)
                     {
                         videos[1] = Utils.getVideoFile(slides[GlobalVars.curSlideIndex]);
 
@@ -291,7 +291,7 @@ namespace SchoolSlider
                             images[2] = Utils.imageFromBytes(CryptoDataProvider.getSlide(slides[GlobalVars.curSlideIndex + 1]));
                             videos[2] = null;
                         }
-                        catch (Exception exx)
+                        catch (Exception)
                         {
                             videos[2] = Utils.getVideoFile(slides[GlobalVars.curSlideIndex + 1]);
                         }
@@ -475,8 +475,7 @@ namespace SchoolSlider
 
         void setImage(Image img)
         {
-            var image = images[curIdx];
-            img.Source = image;            
+            img.Source = images[curIdx];
         }
 
         private void bPrev_Click(object sender, RoutedEventArgs e)
@@ -544,7 +543,7 @@ namespace SchoolSlider
                         images[2] = Utils.imageFromBytes(CryptoDataProvider.getSlide(slides[GlobalVars.curSlideIndex + 1]));
                         videos[2] = null;
                     }
-                    catch (Exception exx)
+                    catch (Exception)
                     {
                         videos[2] = Utils.getVideoFile(slides[GlobalVars.curSlideIndex + 1]);
                     }
@@ -571,7 +570,7 @@ namespace SchoolSlider
                         videos[0] = null;
                     }
                 }
-                catch (Exception exx)
+                catch (Exception)
                 {
                     videos[0] = Utils.getVideoFile(slides[GlobalVars.curSlideIndex - 1]);
                 }
@@ -896,7 +895,6 @@ namespace SchoolSlider
             }
             if (paintMode == PAINT_TOOLS.ARROW)
             {
-                var arrowCoef = 0.3;
                 if (isPointA)
                 {
                     pointA = pointB = e.GetPosition(inkMain);
@@ -1004,7 +1002,6 @@ namespace SchoolSlider
                     // so only the stroke is kept with the slide's ink.
                     isPointA = true;
                     curLineXaml.Visibility = Visibility.Hidden;
-                    var wCoef = curWidth / 2;
                     var stylusCollection = new StylusPointCollection();
                     foreach (Point p in curPolyline.Points)
                     {
